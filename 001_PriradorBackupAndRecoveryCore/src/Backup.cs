@@ -209,6 +209,7 @@ namespace Prirador.BackupAndRecovery.Core
                 listItem.Context.Load(attachmentFile);
 
                 ProcessFile(listItem.ParentList.ParentWeb, attachmentFile);
+                attachments.Add(attachment.ServerRelativeUrl);
             }
 
             return attachments;

@@ -4,6 +4,7 @@ using System.Linq;
 using Microsoft.SharePoint.Client;
 using System;
 using System.Xml.Serialization;
+using File = System.IO.File;
 
 namespace Prirador.BackupAndRecovery.Core.Config
 {
