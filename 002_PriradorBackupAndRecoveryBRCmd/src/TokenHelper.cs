@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
-using System.Text;
 using System.Web;
 using System.Web.Script.Serialization;
 using Microsoft.IdentityModel.S2S.Tokens;
@@ -17,6 +16,8 @@ namespace Prirador.BackupAndRecovery.BRCmd
     public static class TokenHelper
     {
         private static readonly string[] ContextTokenParameterNames = { "AppContext", "AppContextToken", "AccessToken", "SPAppToken" };
+        private static readonly string ClientId = ConfigurationManager.AppSettings["ClientId"];
+        private static readonly string ClientSecret = ConfigurationManager.AppSettings["ClientSecret"];
 
         public static string GetContextTokenFromRequest(HttpRequestBase request)
         {
@@ -31,10 +32,10 @@ namespace Prirador.BackupAndRecovery.BRCmd
         /// </summary>
         public static SharePointContextToken ReadAndValidateContextToken(string contextTokenString, string appHostName)
         {
-            var key = Convert.FromBase64String(ConfigurationManager.AppSettings["ClientSecret"]);
+            var key = Convert.FromBase64String(ClientSecret);
             var token = new SharePointContextToken(new JsonWebSecurityTokenHandler().ReadAndValidateToken(contextTokenString, key));
 
-            string expectedAudience = ConfigurationManager.AppSettings["ClientId"] + "/" + appHostName + "@" + token.Realm;
+            string expectedAudience = ClientId + "/" + appHostName + "@" + token.Realm;
             if (!string.Equals(token.Audience, expectedAudience, StringComparison.OrdinalIgnoreCase))
             {
                 throw new AudienceUriValidationFailedException("The token's audience is not " + expectedAudience);
