@@ -139,7 +139,7 @@ namespace CommandLine
             {
                 return true;
             }
-            options.GetType().GetProperties().FirstOrDefault(p => p.GetCustomAttribute<ParserStateAttribute>() != null)?.SetValue(options, state);
+            options.GetType().GetProperties().FirstOrDefault(p => p.GetCustomAttribute<ParserStateAttribute>() != null)?.SetValue(options, help ? new ParserState() : state);
             var usage = options.GetType().GetMethods().FirstOrDefault(m => m.GetCustomAttribute<HelpOptionAttribute>() != null);
             if (usage != null)
             {
