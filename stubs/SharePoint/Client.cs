@@ -179,6 +179,19 @@ namespace Microsoft.SharePoint.Client
 
         void IFilterable.SetFilter(Delegate filter) => Filter = (Func<T, bool>)filter;
 
+        /// <summary>The first element that matches; else a placeholder, and the error is
+        /// reported by the next ExecuteQuery.</summary>
+        internal T FindOrFail(Func<T, bool> match, string error, Func<T> placeholder)
+        {
+            var item = All.FirstOrDefault(match);
+            if (item == null)
+            {
+                Context.Fail(error);
+                item = placeholder();
+            }
+            return Wire(item);
+        }
+
         internal IEnumerable<T> All => _source().Select(Wire).ToList();
 
         public int Count => this.Count();

@@ -160,16 +160,8 @@ namespace Microsoft.SharePoint.Client
         {
         }
 
-        public Group GetByName(string name)
-        {
-            var group = All.FirstOrDefault(g => string.Equals(g.Title, name, StringComparison.OrdinalIgnoreCase));
-            if (group == null)
-            {
-                Context.Fail("Group cannot be found: " + name);
-                group = new Group { Title = name, Missing = true };
-            }
-            return Wire(group);
-        }
+        public Group GetByName(string name) => FindOrFail(g => string.Equals(g.Title, name, StringComparison.OrdinalIgnoreCase),
+            "Group cannot be found: " + name, () => new Group { Title = name, Missing = true });
     }
 
     public class RoleDefinition : ClientObject
@@ -194,16 +186,8 @@ namespace Microsoft.SharePoint.Client
         {
         }
 
-        public RoleDefinition GetByName(string name)
-        {
-            var role = All.FirstOrDefault(r => string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase));
-            if (role == null)
-            {
-                Context.Fail("Role definition cannot be found: " + name);
-                role = new RoleDefinition { Name = name, Missing = true };
-            }
-            return Wire(role);
-        }
+        public RoleDefinition GetByName(string name) => FindOrFail(r => string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase),
+            "Role definition cannot be found: " + name, () => new RoleDefinition { Name = name, Missing = true });
 
         public RoleDefinition Add(RoleDefinitionCreationInformation parameters)
         {

@@ -182,16 +182,8 @@ namespace Microsoft.SharePoint.Client
             _web = web;
         }
 
-        public List GetByTitle(string title)
-        {
-            var list = All.FirstOrDefault(l => string.Equals(l.Title, title, StringComparison.OrdinalIgnoreCase));
-            if (list == null)
-            {
-                Context.Fail("List '" + title + "' does not exist at site with URL '" + _web.Url + "'.");
-                list = new List { Title = title };
-            }
-            return Wire(list);
-        }
+        public List GetByTitle(string title) => FindOrFail(l => string.Equals(l.Title, title, StringComparison.OrdinalIgnoreCase),
+            "List '" + title + "' does not exist at site with URL '" + _web.Url + "'.", () => new List { Title = title });
 
         /// <summary>A new list gets what SharePoint gives template 100 (generic list) or 101
         /// (document library): its fields, content types and one default view.</summary>
