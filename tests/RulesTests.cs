@@ -82,6 +82,11 @@ namespace Prirador.BackupAndRecovery.Tests
                 var map = loaded.RestoreConfig.UsersMapping.Single();
                 Assert.Equal(new object[] { 2, 3, "old", "new" }, new object[] { map.OldID, map.NewID, map.OldLogin, map.NewLogin });
                 Assert.Throws<FileNotFoundException>(() => GlobalOptions.LoadFromXml(Path.Combine(scratch.Dir, "none.xml")));
+
+                BackupOptions.SaveAsXml(options.BackupConfig, path);
+                Assert.Equal("Tasks", BackupOptions.LoadFromXml(path).IncludeFilter.Webs.Single().Lists.Single().Title);
+                RestoreOptions.SaveAsXml(options.RestoreConfig, path);
+                Assert.Equal("new", RestoreOptions.LoadFromXml(path).UsersMapping.Single().NewLogin);
             }
         }
 

@@ -89,7 +89,7 @@ namespace Microsoft.SharePoint.Client
         internal void MarkSaved(string text) => _savedText = text;
     }
 
-    public class ClientContext : ClientRuntimeContext, IDisposable
+    public class ClientContext : ClientRuntimeContext
     {
         private readonly Web _web;
 
@@ -123,10 +123,6 @@ namespace Microsoft.SharePoint.Client
         public Web Web => _web;
 
         public Site Site => SiteData;
-
-        public void Dispose()
-        {
-        }
     }
 
     public class ServerException : Exception
@@ -193,8 +189,6 @@ namespace Microsoft.SharePoint.Client
         }
 
         internal IEnumerable<T> All => _source().Select(Wire).ToList();
-
-        public int Count => this.Count();
 
         private IQueryable<T> Query => new EnumerableQuery<T>(All.Where(x => Filter == null || Filter(x)));
 
