@@ -106,9 +106,6 @@ namespace Microsoft.SharePoint.Client
         private ContentTypeCollection _contentTypes;
         private ListCollection _lists;
         private WebCollection _webs;
-        private UserCollection _siteUsers;
-        private GroupCollection _siteGroups;
-        private RoleDefinitionCollection _roleDefinitions;
         [JsonProperty] public Guid Id { get; set; }
         [JsonProperty] public string Title { get; set; }
         [JsonProperty] public string ServerRelativeUrl { get; set; }
@@ -126,9 +123,9 @@ namespace Microsoft.SharePoint.Client
         public ContentTypeCollection ContentTypes => _contentTypes ?? (_contentTypes = new ContentTypeCollection(Context, () => ContentTypeData));
         public ListCollection Lists => _lists ?? (_lists = new ListCollection(this));
         public WebCollection Webs => _webs ?? (_webs = new WebCollection(Context, () => WebData));
-        public RoleDefinitionCollection RoleDefinitions => _roleDefinitions ?? (_roleDefinitions = Site.RoleDefinitions);
-        public UserCollection SiteUsers => _siteUsers ?? (_siteUsers = Site.SiteUsers);
-        public GroupCollection SiteGroups => _siteGroups ?? (_siteGroups = Site.SiteGroups);
+        public RoleDefinitionCollection RoleDefinitions => Site.RoleDefinitions;
+        public UserCollection SiteUsers => Site.SiteUsers;
+        public GroupCollection SiteGroups => Site.SiteGroups;
         internal override SecurableObject ParentSecurable => ParentWeb;
 
         internal IEnumerable<Web> Ancestors()
