@@ -40,15 +40,26 @@ namespace Prirador.BackupAndRecovery.Tests
                 var folder = Directory.GetDirectories(scratch.Dir).Single(d => Path.GetFileName(d).Length == Constants.TimeStampFormat.Length);
                 Assert.Equal(new[] { "Tasks_data.csv", "projects" }, Directory.GetFileSystemEntries(Path.Combine(folder, "sites", "source"))
                     .Select(Path.GetFileName).Where(n => n != "Lists").OrderBy(n => n, StringComparer.Ordinal));
+                Assert.True(OnlyTasks().HasWeb(new ClientContext(Scratch.Source).Web));
+
+                var filter = WebFilter.CreateFromWeb(new ClientContext(Scratch.Source).Web);
+                filter.Lists.RemoveAll(l => l.Title != "Categories");
+                var filtered = new Backup(new ClientContext(Scratch.Source), new LocalStorageProvider(scratch.Dir), filter);
+                filtered.DoBackup();
+                Assert.Equal(new[] { "Categories" }, filtered.BackupMeta.WebMeta.Lists.Select(l => l.Title));
+                Assert.Equal("Milestones", filtered.BackupMeta.WebMeta.Webs.Single().Lists.Single().Title);
             }
         }
 
         [Fact]
-        public void ConfiguredUserMappingWinsOverTheLoginMap()
+        public void RestoreMapsUsersByConfigAndFillsAListAtTheBackupUrl()
         {
             using (var scratch = new Scratch())
             {
                 var folder = scratch.Backup(Scratch.Source);
+                var target = new ClientContext(Scratch.Target);
+                target.Web.Lists.Add(new ListCreationInformation { Title = "Files", Url = "Shared Documents", TemplateType = 101 });
+                target.ExecuteQuery();
                 var meta = new JavaScriptSerializer().Deserialize<BackupMetadata>(System.IO.File.ReadAllText(Path.Combine(folder, "meta.json")));
                 var alice = meta.UsersData.Single(u => u.LoginName.EndsWith("alice@contoso.test"));
                 var restoreOptions = new RestoreOptions { UsersMapping = { new UserMap { OldID = alice.Id, NewID = 1 } } };
@@ -58,6 +69,8 @@ namespace Prirador.BackupAndRecovery.Tests
                 var items = new ClientContext(Scratch.Target).Web.Lists.GetByTitle("Tasks").GetItems(CamlQuery.CreateAllItemsQuery()).ToList();
                 Assert.Equal(1, ((FieldUserValue)items.Single(i => (string)i["Title"] == "Order laptops")["AssignedTo"]).LookupId);
                 Assert.Equal("Bob Jones", ((FieldUserValue)items.Single(i => (string)i["Title"] == "Install tools")["AssignedTo"]).LookupValue);
+                var file = new ClientContext(Scratch.Target).Web.GetFileByServerRelativeUrl("/sites/target/Shared Documents/Specs/design.txt");
+                Assert.Equal("Design notes\nVersion 1\n", BackupRecoveryTests.ReadStream(file));
             }
         }
 
@@ -132,11 +145,15 @@ namespace Prirador.BackupAndRecovery.Tests
             {
                 var context = new ClientContext(Scratch.Source);
                 context.Web.GetWeb("projects").CreateWeb(new SiteEntity { Url = "phase2", Title = "Phase 2", Template = "STS#0" });
+                context.Web.CreateWeb(new SiteEntity { Url = "archive", Title = "Archive", Template = "STS#0" })
+                    .CreateWeb(new SiteEntity { Url = "old", Title = "Old", Template = "STS#0" });
                 context.ExecuteQuery();
 
-                Assert.Equal(new[] { "/sites/source", "/sites/source/projects" },
+                Assert.Equal(new[] { "/sites/source", "/sites/source/projects", "/sites/source/archive" },
                     WebFilter.CreateFromWeb(context.Web, 1).GetNodeAndDescendants().Select(w => w.ServerRelativeUrl));
-                Assert.Equal(3, WebFilter.CreateFromWeb(context.Web).GetNodeAndDescendants().Count());
+                Assert.Equal(new[] { "/sites/source", "/sites/source/projects", "/sites/source/projects/phase2", "/sites/source/archive", "/sites/source/archive/old" },
+                    WebFilter.CreateFromWeb(context.Web, 2).GetNodeAndDescendants().Select(w => w.ServerRelativeUrl));
+                Assert.Equal(5, WebFilter.CreateFromWeb(context.Web).GetNodeAndDescendants().Count());
                 Assert.Empty(WebFilter.CreateFromWeb(context.Web, false).Webs);
 
                 var child = new WebMetadata { WebId = Guid.NewGuid(), Lists = { new ListMetaData { Id = Guid.NewGuid(), Title = "Milestones" } } };

@@ -73,9 +73,8 @@ namespace Prirador.BackupAndRecovery.Core
         }
         private void _initWebFilter()
         {
-            // The filter is always rebuilt from Options here, so a WebFilter passed to the
-            // constructor is replaced on every backup.
-            WFilter = WebFilter.CreateFromWebFiltered(Context.Web, Options.IncludeFilter, Options.Recursive);
+            // The filter is built from Options only when the constructor supplied none.
+            WFilter = WFilter ?? WebFilter.CreateFromWebFiltered(Context.Web, Options.IncludeFilter, Options.Recursive);
             _logger.LogInfo("Begin: Get metadata");
             BackupMeta = GetBackupMetadata(WFilter);
             _logger.LogInfo("End: Get metadata");

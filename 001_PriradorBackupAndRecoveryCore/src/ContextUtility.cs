@@ -33,7 +33,15 @@ namespace Prirador.BackupAndRecovery.Core
             context.Credentials = new SharePointOnlineCredentials(login, ss);
             var web = context.Web;
             context.Load(web);
-            context.ExecuteQuery();
+            try
+            {
+                context.ExecuteQuery();
+            }
+            catch
+            {
+                context.Dispose();
+                throw;
+            }
 
             return context;
         }

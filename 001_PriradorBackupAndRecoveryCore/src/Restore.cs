@@ -634,7 +634,11 @@ namespace Prirador.BackupAndRecovery.Core
                     {
                         // The backup stream is keyed by the file's server-relative URL in the
                         // backup.
-                        File file = folder.UploadFile(fileRef.Split('/').Last(), StorageProvider.GetFileStream(fileRef), false);
+                        File file;
+                        using(System.IO.Stream fileStream = StorageProvider.GetFileStream(fileRef))
+                        {
+                            file = folder.UploadFile(fileRef.Split('/').Last(), fileStream, false);
+                        }
                         listItem = file.ListItemAllFields;
                         _scope.LogInfo(Constants.FileCreatedMessage, file.ServerRelativeUrl);
                     }
@@ -1163,8 +1167,8 @@ namespace Prirador.BackupAndRecovery.Core
                 CreateList(web, listMeta);
             }
 
-            // The list is fetched by title, whether it was created or already existed.
-            return web.GetListByTitle(listMeta.Title);
+            // The list is fetched by title, or by URL when a list with another title holds it.
+            return web.GetListByTitle(listMeta.Title) ?? web.GetListByUrl(listMeta.Url);
         }
 
         private Web CreateWeb(Web parentWeb, WebMetadata webMeta)

@@ -50,6 +50,8 @@ namespace Prirador.BackupAndRecovery.BRCmd
             // Printed on every path, including failed parsing, failed argument checks and failed
             // sign-in.
             Console.WriteLine("Completed.");
+            // Flushes and closes the console and file listeners.
+            Trace.Close();
         }
 
         private static bool CheckArgs(Options opt)
@@ -91,7 +93,7 @@ namespace Prirador.BackupAndRecovery.BRCmd
             }
 
             // Create a writer and open the file:
-            TextWriterTraceListener textLogger = new TextWriterTraceListener(new FileStream("Logs\\GarleZaCmdLog_" + DateTime.Now.ToString(DateTimeFormat) + ".log", FileMode.OpenOrCreate, FileAccess.Write));
+            TextWriterTraceListener textLogger = new TextWriterTraceListener(new FileStream("Logs\\GarleZaCmdLog_" + DateTime.Now.ToString(DateTimeFormat) + ".log", FileMode.Append, FileAccess.Write));
             ConsoleTraceListener consoleLogger = new ConsoleTraceListener();
             // Trace listeners receive the Log output, so console and file logging start only after
             // InitLogging; errors before it are not written.

@@ -30,7 +30,7 @@ namespace Microsoft.SharePoint.Client
         public NetworkCredential GetCredential(Uri uri, string authType) => null;
     }
 
-    public class ClientRuntimeContext
+    public class ClientRuntimeContext : IDisposable
     {
         private readonly List<Exception> _pendingErrors = new List<Exception>();
         private string _savedText;
@@ -50,6 +50,11 @@ namespace Microsoft.SharePoint.Client
             DateParseHandling = DateParseHandling.None,
             Converters = { new StringEnumConverter() }
         };
+
+        /// <summary>The stand-in holds no connection, so there is nothing to release.</summary>
+        public void Dispose()
+        {
+        }
 
         internal void Fail(string message) => _pendingErrors.Add(new ServerException(message));
 

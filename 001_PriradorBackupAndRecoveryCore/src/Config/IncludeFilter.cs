@@ -18,11 +18,11 @@ namespace Prirador.BackupAndRecovery.Core.Config
         }
 
         /// <summary>
-        /// Both the ID and the server-relative URL must match.
+        /// Matches on either the ID or the server-relative URL, as GetWebConfig does.
         /// </summary>
         public bool HasWeb(Web web)
         {
-            return Webs.Any(t => t.ID == web.Id && t.ServerRelativeUrl == web.ServerRelativeUrl);
+            return Webs.Any(t => t.ID == web.Id || t.ServerRelativeUrl == web.ServerRelativeUrl);
         }
 
         /// <summary>

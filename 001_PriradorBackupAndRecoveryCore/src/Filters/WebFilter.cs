@@ -118,13 +118,14 @@ namespace Prirador.BackupAndRecovery.Core.Filters
                 // currentDepth is below maxWebDepth.
                 if ((maxWebDepth > 0 && currentDepth < maxWebDepth) || maxWebDepth == 0)
                 {
-                    // currentDepth is passed by ref, so the count carries over into sibling and
-                    // deeper calls.
+                    // currentDepth is passed by ref and restored after the sub webs, so every
+                    // sibling starts at the same depth.
                     currentDepth++;
                     foreach (var subWeb in web.Webs)
                     {
                         webFilter.Webs.Add(CreateFromWeb(subWeb, maxWebDepth, recursive, includeFilter, ref currentDepth));
                     }
+                    currentDepth--;
                 }
             }
             return webFilter;
