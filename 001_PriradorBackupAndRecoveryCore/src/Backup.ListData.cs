@@ -36,14 +36,14 @@ namespace Prirador.BackupAndRecovery.Core
                 row["Permission"] = item.HasUniqueRoleAssignments
                     ? JsonConvert.SerializeObject(item.RoleAssignments.Select(r => new RoleAssignmentsData(r)).ToList())
                     : "";
-                row[Constants.CSV_COLUMN_AttachmentUrls] = JsonConvert.SerializeObject(GetAttachmentsForList(item));
+                row[Constants.CSV_COLUMN_AttachmentUrls] = JsonConvert.SerializeObject(GetAttachmentsForListItem(item));
                 foreach (string name in internalNames)
                 {
                     row[name] = JsonConvert.SerializeObject(item[name]);
                 }
                 if (list.BaseType == BaseType.DocumentLibrary)
                 {
-                    ProceedFileMeta(web, item);
+                    ProcessItemFile(web, item);
                 }
                 dt.Rows.Add(row);
             }

@@ -169,7 +169,7 @@ namespace Prirador.BackupAndRecovery.Core
             // The Include loads only non-hidden fields and content types for each list. That is
             // why GetListsMetadata can work on list.Fields and list.ContentTypes without loading
             // them again.
-            var dataContext = web.Lists
+            var listsQuery = web.Lists
                                      .Include(list => list.Title, list => list.Id, list => list.DefaultDisplayFormUrl,
                                       list => list.SchemaXml, list => list.BaseTemplate, list => list.BaseType,
                                       list => list.TemplateFeatureId, list => list.Description, list => list.RootFolder,
@@ -179,7 +179,7 @@ namespace Prirador.BackupAndRecovery.Core
 
             // Hidden lists are excluded on the server. Together with the Include above, one round
             // trip loads every list property read later in GetListsMetadata.
-            var listsAsyncRequest = web.Context.LoadQuery(dataContext.
+            var listsAsyncRequest = web.Context.LoadQuery(listsQuery.
                                                             Where(list => !list.Hidden));
             web.Context.ExecuteQuery();
             // The list filter is applied in memory after the query has run, so a list whose id is
@@ -187,7 +187,7 @@ namespace Prirador.BackupAndRecovery.Core
             return listsAsyncRequest.Where(list => filterLists.Contains(list.Id));
         }
 
-        private void ProceedFileMeta(Web web, ListItem item)
+        private void ProcessItemFile(Web web, ListItem item)
         {
             item.EnsureProperty(i => i.FileSystemObjectType);
 
@@ -198,7 +198,7 @@ namespace Prirador.BackupAndRecovery.Core
             ProcessFile(web, itemFile);
         }
 
-        private IEnumerable<string> GetAttachmentsForList(ListItem listItem)
+        private IEnumerable<string> GetAttachmentsForListItem(ListItem listItem)
         {
             var attachments = new List<string>();
 
@@ -226,10 +226,6 @@ namespace Prirador.BackupAndRecovery.Core
             if (fileData != null)
             {
                 web.EnsureProperty(w => w.ServerRelativeUrl);
-                // webServerRelativeUrl is computed, but the save below uses the full
-                // server-relative URL of the file.
-                var webServerRelativeUrl = file.ServerRelativeUrl.ReplaceFirst(web.ServerRelativeUrl, "");
-
                 StorageProvider.SaveFromStream(fileData.Value, file.ServerRelativeUrl);
             }
         }
@@ -336,7 +332,7 @@ namespace Prirador.BackupAndRecovery.Core
             // its option is set, and a failure leaves that part of the metadata unfilled.
             if (Options.SiteUsers)
             {
-                this.AddUsersMeata(web, backupMeta);
+                this.AddUsersMeta(web, backupMeta);
             }
             if (Options.SiteGroups)
             {
@@ -384,7 +380,7 @@ namespace Prirador.BackupAndRecovery.Core
             }
         }
 
-        private void AddUsersMeata(Web web, BackupMetadata backupMeta)
+        private void AddUsersMeta(Web web, BackupMetadata backupMeta)
         {
             try
             {
