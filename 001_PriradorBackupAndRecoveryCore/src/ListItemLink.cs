@@ -5,22 +5,22 @@ namespace Prirador.BackupAndRecovery.Core
 
 	internal class ListItemLink
     {
-		public Guid ItemGuid
+		public Guid SourceListId
 		{
 			get;
 			set;
 		}
-		public Guid ParentGuid
+		public Guid TargetListId
 		{
 			get;
 			set;
 		}
-		public int ItemId
+		public int SourceItemId
 		{
 			get;
 			set;
 		}
-		public int ParentId
+		public int TargetItemId
 		{
 			get;
 			set;

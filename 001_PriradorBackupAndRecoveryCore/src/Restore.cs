@@ -42,8 +42,8 @@ namespace Prirador.BackupAndRecovery.Core
         /// </summary>
         private Dictionary<Guid, Guid> _restoredObjects = new Dictionary<Guid, Guid>();
         /// <summary>
-        /// One entry per created item. ItemId is the backup ID, ParentId is the new item ID and
-        /// ParentGuid is the new list GUID. Lookup remapping and the final field-value pass both
+        /// One entry per created item. SourceItemId is the backup ID, TargetItemId is the new item ID and
+        /// TargetListId is the new list GUID. Lookup remapping and the final field-value pass both
         /// depend on it, so an item that was skipped gets no entry.
         /// </summary>
         private List<ListItemLink> _listDataObjectIDs = new List<ListItemLink>();
@@ -65,7 +65,7 @@ namespace Prirador.BackupAndRecovery.Core
         /// </summary>
         public WebFilter WFilter { get; private set; }
 
-        //Current Wed
+        // Current web
         private WebMetadata _webMeta;
         private WebMetadata WebMeta
         {
@@ -111,7 +111,7 @@ namespace Prirador.BackupAndRecovery.Core
         public void DoRestore()
         {
             // Every method logs through _scope, which is set only here. RestoreLists also reads
-            // WebMeta, which is set only in RestoreWebCrusive.
+            // WebMeta, which is set only in RestoreWebRecursive.
             using (_scope = new PnPMonitoredScope("Core.Restore"))
             {
                 // With no filter given, one is built from the backed-up web metadata.
@@ -128,11 +128,11 @@ namespace Prirador.BackupAndRecovery.Core
                 RestoreSiteUsers(Context.Web, BackupMeta.UsersData);
                 RestoreSiteGroups(Context.Web, BackupMeta.GroupsData);
 
-                RestoreWebCrusive(WFilter, Context.Web);
+                RestoreWebRecursive(WFilter, Context.Web);
             }
         }
 
-        private void RestoreWebCrusive(WebFilter webFilter, Web web)
+        private void RestoreWebRecursive(WebFilter webFilter, Web web)
         {
             // WebMeta is shared state that each recursive call overwrites. The lists of this web
             // must be restored before the child loop, because after a child returns WebMeta still
@@ -156,7 +156,7 @@ namespace Prirador.BackupAndRecovery.Core
 
                 var childWeb = EnsureWeb(web, childWebMeta);
         
-                RestoreWebCrusive(filter, childWeb);
+                RestoreWebRecursive(filter, childWeb);
 
             }
         }
@@ -253,10 +253,10 @@ namespace Prirador.BackupAndRecovery.Core
 
                 // Only writable fields whose display name and type both match the backup are
                 // written. A field that was renamed or retyped in the target is left alone.
-                var _fields = loadedFields.Where(f => listMeta.FieldsData.Any(m => m.DisplayName == f.Title && m.FieldTypeKind == f.FieldTypeKind) && !f.ReadOnlyField).ToList();
+                var writableFields = loadedFields.Where(f => listMeta.FieldsData.Any(m => m.DisplayName == f.Title && m.FieldTypeKind == f.FieldTypeKind) && !f.ReadOnlyField).ToList();
 
                 //lookup values
-                foreach (Field f in _fields.Where(f => f.FieldTypeKind == FieldType.Lookup))
+                foreach (Field f in writableFields.Where(f => f.FieldTypeKind == FieldType.Lookup))
                 {
                     // Если поле зависит от списка, которое создается после данного списка то может возникнуть исключение. Поэтому данная логика в try!
                     try { ((FieldLookup)f).EnsureProperty(fl => fl.LookupList); }
@@ -264,22 +264,22 @@ namespace Prirador.BackupAndRecovery.Core
                 }
 
                 // Only items created in this run get values, because existing ones have no link.
-                var _dataSoures = _listDataObjectIDs.Where(d => d.ParentGuid == list.Id).ToList();
+                var itemLinks = _listDataObjectIDs.Where(d => d.TargetListId == list.Id).ToList();
 
                 _scope.LogInfo("Begin restore list items field values. List: {0}", list.Title);
-                foreach (ListItemLink ldoid in _dataSoures)
+                foreach (ListItemLink itemLink in itemLinks)
                 {
-                    ListItem li = list.GetItemById(ldoid.ParentId);
+                    ListItem li = list.GetItemById(itemLink.TargetItemId);
                     // Any failure in one field skips the whole update of this item and is only
                     // logged. One cause is reading a LookupList that could not be loaded above.
                     try
                     {
-                        RestoreItemFieldValues(web, li, _fields, ldoid.SourceRow);
+                        RestoreItemFieldValues(web, li, writableFields, itemLink.SourceRow);
                     }
                     catch (Exception ex)
                     {
                         // The backup ID is logged, not the new one.
-                        _scope.LogError(ex, "RestoreItemFieldValues. Item ID: {0}", ldoid.SourceRow["ID"]);
+                        _scope.LogError(ex, "RestoreItemFieldValues. Item ID: {0}", itemLink.SourceRow["ID"]);
                     }
                 }
                 _scope.LogInfo("End restore list items field values. List: {0}", list.Title);
@@ -350,7 +350,7 @@ namespace Prirador.BackupAndRecovery.Core
                 case FieldType.Choice:
                     obj = JsonConvert.DeserializeObject<string>(itemFieldValue);
                     break;
-                // The LookupList value is compared with ParentGuid below. This works because
+                // The LookupList value is compared with TargetListId below. This works because
                 // AddFieldsToList set it to the new list's GUID.
                 case FieldType.Lookup:
                     // "[]" marks an empty lookup.
@@ -368,11 +368,11 @@ namespace Prirador.BackupAndRecovery.Core
                             // left untouched.
                             Guid lookupListId = new Guid(lookupList);
                             var restoreObject = _listDataObjectIDs
-                                .FirstOrDefault(d => d.ItemId == oldLookupId && d.ParentGuid == lookupListId);
+                                .FirstOrDefault(d => d.SourceItemId == oldLookupId && d.TargetListId == lookupListId);
 
                             if (restoreObject != null)
                             {
-                                obj = new FieldLookupValue { LookupId = restoreObject.ParentId };
+                                obj = new FieldLookupValue { LookupId = restoreObject.TargetItemId };
                             }
                         }
                     }
@@ -393,40 +393,40 @@ namespace Prirador.BackupAndRecovery.Core
                     obj = JsonConvert.DeserializeObject<string[]>(itemFieldValue);
                     break;
                 case FieldType.User:
-                    JToken tmpobj = JToken.Parse(itemFieldValue);
-                    if (tmpobj is JArray)
+                    JToken token = JToken.Parse(itemFieldValue);
+                    if (token is JArray)
                     {
-                        FieldUserValue[] userDic = tmpobj.ToObject<FieldUserValue[]>();
+                        FieldUserValue[] userValues = token.ToObject<FieldUserValue[]>();
 
-                        foreach (var ss in userDic)
+                        foreach (var userValue in userValues)
                         {
                             // Explicit mappings from RestoreConfig take precedence over UsersMap.
                             UserMap userMap = RestoreConfig.UsersMapping
-                                                .FirstOrDefault(m => m.OldID == ss.LookupId);
+                                                .FirstOrDefault(m => m.OldID == userValue.LookupId);
 
-                            if (userMap == null) userMap = UsersMap.FirstOrDefault(m => m.OldID == ss.LookupId);
+                            if (userMap == null) userMap = UsersMap.FirstOrDefault(m => m.OldID == userValue.LookupId);
 
                             // In the multi-user case, an unmapped user keeps the LookupId it had
                             // in the backup.
-                            if (userMap != null) ss.LookupId = userMap.NewID;
+                            if (userMap != null) userValue.LookupId = userMap.NewID;
                         }
-                        obj = userDic;
+                        obj = userValues;
                     }
-                    else if (tmpobj is JObject)
+                    else if (token is JObject)
                     {
-                        FieldUserValue userDic = tmpobj.ToObject<FieldUserValue>();
+                        FieldUserValue userValue = token.ToObject<FieldUserValue>();
 
                         UserMap userMap = RestoreConfig.UsersMapping
-                                            .FirstOrDefault(m => m.OldID == userDic.LookupId);
+                                            .FirstOrDefault(m => m.OldID == userValue.LookupId);
 
-                        if (userMap == null) userMap = UsersMap.FirstOrDefault(m => m.OldID == userDic.LookupId);
+                        if (userMap == null) userMap = UsersMap.FirstOrDefault(m => m.OldID == userValue.LookupId);
 
                         // In the single-user case, the value is written only when a mapping
                         // exists.
                         if (userMap != null)
                         {
-                            userDic.LookupId = userMap.NewID;
-                            obj = userDic;
+                            userValue.LookupId = userMap.NewID;
+                            obj = userValue;
                         }
                     }
                     break;
@@ -481,13 +481,13 @@ namespace Prirador.BackupAndRecovery.Core
                 web.EnsureProperty(w => w.ServerRelativeUrl);
 
                 ListItem listItem = null;
-                // Libraries go through CreateItem, which uploads files. Other lists go through
-                // CreateDocument, which adds plain items and folders.
+                // Libraries go through CreateLibraryItem, which uploads files. Other lists go through
+                // CreateListItem, which adds plain items and folders.
                 if (listMeta.BaseType == BaseType.DocumentLibrary)
                 {
                     foreach (DataRow dr in dt.Rows)
                     {
-                        listItem = CreateItem(web, list, dr);
+                        listItem = CreateLibraryItem(web, list, dr);
                         if (listItem != null)
                         {
                             // ListItemAllFields is not loaded with the upload, so Id is fetched
@@ -498,10 +498,10 @@ namespace Prirador.BackupAndRecovery.Core
                             _listDataObjectIDs.Add(new ListItemLink()
                             {
                                 SourceRow = dr,
-                                ParentId = listItem.Id,
-                                ItemId = int.Parse(dr["ID"].ToString()),
-                                ParentGuid = list.Id,
-                                ItemGuid = listMeta.Id
+                                TargetItemId = listItem.Id,
+                                SourceItemId = int.Parse(dr["ID"].ToString()),
+                                TargetListId = list.Id,
+                                SourceListId = listMeta.Id
                             });
                             AddItemContentType(web, list, listItem, dr["ContentType"].ToString());
                             // An empty Permission column means the item keeps inherited
@@ -517,17 +517,17 @@ namespace Prirador.BackupAndRecovery.Core
 
                     foreach (DataRow dr in dt.Rows)
                     {
-                        listItem = CreateDocument(list, dr, rootFolderServerRelUrl);
+                        listItem = CreateListItem(list, dr, rootFolderServerRelUrl);
 
                         if (listItem != null)
                         {
                             _listDataObjectIDs.Add(new ListItemLink()
                             {
                                 SourceRow = dr,
-                                ParentId = listItem.Id,
-                                ItemId = int.Parse(dr["ID"].ToString()),
-                                ParentGuid = list.Id,
-                                ItemGuid = listMeta.Id
+                                TargetItemId = listItem.Id,
+                                SourceItemId = int.Parse(dr["ID"].ToString()),
+                                TargetListId = list.Id,
+                                SourceListId = listMeta.Id
                             });
                             AddItemContentType(web, list, listItem, dr["ContentType"].ToString());
                             RestoreItemPermissions(listItem, dr["Permission"].ToString());
@@ -539,7 +539,7 @@ namespace Prirador.BackupAndRecovery.Core
             }          
         }
 
-        private ListItem CreateDocument(List list, DataRow dr, string listRootFolderUrl)
+        private ListItem CreateListItem(List list, DataRow dr, string listRootFolderUrl)
         {       
             ListItem li = null;
           
@@ -599,7 +599,7 @@ namespace Prirador.BackupAndRecovery.Core
 
         }
 
-        private ListItem CreateItem(Web web, List list, DataRow dr)
+        private ListItem CreateLibraryItem(Web web, List list, DataRow dr)
         {
             ListItem listItem = null;
             try
@@ -790,11 +790,11 @@ namespace Prirador.BackupAndRecovery.Core
 
                 web.EnsureProperties(w => w.RoleDefinitions);
 
-                List<string> existedRoles = web.RoleDefinitions.Select(r => r.Name).ToList();
+                List<string> existingRoles = web.RoleDefinitions.Select(r => r.Name).ToList();
 
                 // Only missing names are added. An existing definition with the same name keeps
                 // its current permissions.
-                foreach (RoleDefinitionData role in webMeta.RoleDefinitionData.Where(r => !existedRoles.Contains(r.Name)).ToList())
+                foreach (RoleDefinitionData role in webMeta.RoleDefinitionData.Where(r => !existingRoles.Contains(r.Name)).ToList())
                 {                  
                     BasePermissions bp = new Microsoft.SharePoint.Client.BasePermissions();
                     foreach (PermissionKind permission in role.Permissions)
@@ -880,8 +880,8 @@ namespace Prirador.BackupAndRecovery.Core
                     foreach (string groupMember in group.Members)
                     {
                         //ensure user if not exists
-                        User userExist = web.EnsureUser(groupMember);
-                        g.Users.AddUser(userExist);                                
+                        User user = web.EnsureUser(groupMember);
+                        g.Users.AddUser(user);                                
                     }
 
                     g.Update();                      
@@ -1099,9 +1099,9 @@ namespace Prirador.BackupAndRecovery.Core
 
                     // Each stream is disposed after its upload. The file name is the last path
                     // segment of the link.
-                    using(System.IO.Stream attachmentSream = StorageProvider.GetListAttachmentStream(WebMeta.StorageIdentifier, WebMeta.Title, attachmentsLink))
+                    using(System.IO.Stream attachmentStream = StorageProvider.GetListAttachmentStream(WebMeta.StorageIdentifier, WebMeta.Title, attachmentsLink))
                     {
-                        Extensions.ListItemExtensions.AddAttachment(item, System.IO.Path.GetFileName(attachmentsLink), attachmentSream);
+                        Extensions.ListItemExtensions.AddAttachment(item, System.IO.Path.GetFileName(attachmentsLink), attachmentStream);
                     }
                 }
             }
@@ -1244,7 +1244,7 @@ namespace Prirador.BackupAndRecovery.Core
                         string showField = schema.Root.Attribute("ShowField").Value;
                         // The lookup is stored as the GUID of the new list, so
                         // TryCalculateListItemNewValue can match it against
-                        // ListItemLink.ParentGuid.
+                        // ListItemLink.TargetListId.
                         lookupField.LookupList = _restoredObjects[oldLookupListId].ToString();
                         lookupField.LookupField = showField;
                         lookupField.Update();
