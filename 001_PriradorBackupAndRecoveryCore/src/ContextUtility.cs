@@ -23,14 +23,14 @@ namespace Prirador.BackupAndRecovery.Core
                 throw new ArgumentNullException("password");
             }
 
-            var ss = new SecureString();
+            var securePassword = new SecureString();
             foreach (var c in password)
             {
-                ss.AppendChar(c);
+                securePassword.AppendChar(c);
             }
            
             var context = new ClientContext(webFullUrl);
-            context.Credentials = new SharePointOnlineCredentials(login, ss);
+            context.Credentials = new SharePointOnlineCredentials(login, securePassword);
             var web = context.Web;
             context.Load(web);
             try

@@ -7,7 +7,6 @@ using OfficeDevPnP.Core.Diagnostics;
 using Prirador.BackupAndRecovery.Core;
 using Prirador.BackupAndRecovery.Core.Config;
 using Prirador.BackupAndRecovery.Core.Data.StorageProviders;
-using Prirador.BackupAndRecovery.Core.Filters;
 using Prirador.BackupAndRecovery.Core.MetaData;
 using Microsoft.SharePoint.Client;
 using System.Web.Script.Serialization;
@@ -125,7 +124,7 @@ namespace Prirador.BackupAndRecovery.BRCmd
                     BackupMetadata backup = jsSerializer.Deserialize<BackupMetadata>(text);
 
                     var recovery = new Prirador.BackupAndRecovery.Core.Restore(ctx, backup, storage,
-                        gOptions.RestoreConfig, (WebFilter)null);
+                        gOptions.RestoreConfig, null);
 
                     // Restore data to sharepoint site
                     recovery.DoRestore();
